@@ -1,0 +1,144 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using EvlaVex.OmniRigBridge;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class LocalWebSocketServerTests
+{
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static async Task<ClientWebSocket> ConnectAsync(int port)
+    {
+        var client = new ClientWebSocket();
+        await client.ConnectAsync(new Uri($"ws://localhost:{port}/"), CancellationToken.None);
+        return client;
+    }
+
+    private static Task SendAsync(ClientWebSocket client, string text)
+    {
+        return client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None);
+    }
+
+    private static async Task<WebSocketReceiveResult> ReceiveAsync(ClientWebSocket client, byte[] buffer)
+    {
+        using (var timeout = new CancellationTokenSource(5000))
+            return await client.ReceiveAsync(new ArraySegment<byte>(buffer), timeout.Token);
+    }
+
+    private static async Task<string> ReceiveTextAsync(ClientWebSocket client)
+    {
+        var buffer = new byte[8192];
+        var result = await ReceiveAsync(client, buffer);
+        return Encoding.UTF8.GetString(buffer, 0, result.Count);
+    }
+
+    [Fact]
+    public async Task Command_frame_reaches_handler_after_a_malformed_one_is_ignored()
+    {
+        var received = new TaskCompletionSource<JObject>();
+        var server = new LocalWebSocketServer(json => { received.TrySetResult(json); return Task.CompletedTask; });
+        var port = FreePort();
+        server.Start(port);
+        try
+        {
+            var client = await ConnectAsync(port);
+            await SendAsync(client, "{not json");
+            await SendAsync(client, "{\"command\":\"set_freqa\",\"value\":14074000}");
+
+            var json = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(JToken.DeepEquals(JObject.Parse("{\"command\":\"set_freqa\",\"value\":14074000}"), json));
+            Assert.Equal(WebSocketState.Open, client.State);
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task Broadcast_status_reaches_every_client()
+    {
+        var server = new LocalWebSocketServer(null);
+        var port = FreePort();
+        server.Start(port);
+        try
+        {
+            var first = await ConnectAsync(port);
+            var second = await ConnectAsync(port);
+            var frames = Task.WhenAll(ReceiveTextAsync(first), ReceiveTextAsync(second));
+
+            // As the poll timer does: broadcast until both clients, once registered, have a frame.
+            while (!frames.IsCompleted)
+            {
+                server.Broadcast(new OmniRigStatus { Connected = true, Rig = 1, FreqA = 14074000 });
+                await Task.WhenAny(frames, Task.Delay(50));
+            }
+
+            foreach (var text in await frames)
+            {
+                var json = JObject.Parse(text);
+                Assert.Equal("OmniRigStatus", (string)json["Frame"]);
+                Assert.Equal(14074000, (long)json["FreqA"]);
+            }
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task Plain_http_request_gets_400()
+    {
+        var server = new LocalWebSocketServer(null);
+        var port = FreePort();
+        server.Start(port);
+        try
+        {
+            using (var http = new HttpClient())
+            {
+                var response = await http.GetAsync($"http://localhost:{port}/");
+                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            }
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task Restart_on_new_port_serves_it_and_stop_closes_clients()
+    {
+        var server = new LocalWebSocketServer(null);
+        server.Start(FreePort());
+        var port = FreePort();
+        server.Start(port);
+        try
+        {
+            var client = await ConnectAsync(port);
+            var closed = ReceiveAsync(client, new byte[8192]);
+            server.Stop();
+
+            Assert.Equal(WebSocketMessageType.Close, (await closed).MessageType);
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+}
