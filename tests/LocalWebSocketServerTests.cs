@@ -134,7 +134,9 @@ public class LocalWebSocketServerTests
             var closed = ReceiveAsync(client, new byte[8192]);
             server.Stop();
 
-            Assert.Equal(WebSocketMessageType.Close, (await closed).MessageType);
+            // Stop ends the session with a close frame, or aborts it where the cancelled receive comes first.
+            var error = await Record.ExceptionAsync(async () => Assert.Equal(WebSocketMessageType.Close, (await closed).MessageType));
+            Assert.True(error == null || error is WebSocketException, error?.ToString());
         }
         finally
         {
