@@ -10,8 +10,24 @@ using EvlaVex.OmniRigBridge;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-public class LocalWebSocketServerTests
+public class LocalWebSocketServerTests : IDisposable
 {
+    private LocalWebSocketServer _server;
+
+    // Starts the server on a free port, as the program does with its configured one.
+    private int StartServer(Func<JObject, Task> onCommand)
+    {
+        _server = new LocalWebSocketServer(onCommand);
+        var port = FreePort();
+        _server.Start(port);
+        return port;
+    }
+
+    public void Dispose()
+    {
+        _server?.Stop();
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -50,97 +66,62 @@ public class LocalWebSocketServerTests
     public async Task Command_frame_reaches_handler_after_a_malformed_one_is_ignored()
     {
         var received = new TaskCompletionSource<JObject>();
-        var server = new LocalWebSocketServer(json => { received.TrySetResult(json); return Task.CompletedTask; });
-        var port = FreePort();
-        server.Start(port);
-        try
-        {
-            var client = await ConnectAsync(port);
-            await SendAsync(client, "{not json");
-            await SendAsync(client, "{\"command\":\"set_freqa\",\"value\":14074000}");
+        var port = StartServer(json => { received.TrySetResult(json); return Task.CompletedTask; });
+        var client = await ConnectAsync(port);
+        await SendAsync(client, "{not json");
+        await SendAsync(client, "{\"command\":\"set_freqa\",\"value\":14074000}");
 
-            var json = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
-            Assert.True(JToken.DeepEquals(JObject.Parse("{\"command\":\"set_freqa\",\"value\":14074000}"), json));
-            Assert.Equal(WebSocketState.Open, client.State);
-        }
-        finally
-        {
-            server.Stop();
-        }
+        var json = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(JToken.DeepEquals(JObject.Parse("{\"command\":\"set_freqa\",\"value\":14074000}"), json));
+        Assert.Equal(WebSocketState.Open, client.State);
     }
 
     [Fact]
     public async Task Broadcast_status_reaches_every_client()
     {
-        var server = new LocalWebSocketServer(null);
-        var port = FreePort();
-        server.Start(port);
-        try
+        var port = StartServer(null);
+        var first = await ConnectAsync(port);
+        var second = await ConnectAsync(port);
+        var frames = Task.WhenAll(ReceiveTextAsync(first), ReceiveTextAsync(second));
+
+        // As the poll timer does: broadcast until both clients, once registered, have a frame.
+        while (!frames.IsCompleted)
         {
-            var first = await ConnectAsync(port);
-            var second = await ConnectAsync(port);
-            var frames = Task.WhenAll(ReceiveTextAsync(first), ReceiveTextAsync(second));
-
-            // As the poll timer does: broadcast until both clients, once registered, have a frame.
-            while (!frames.IsCompleted)
-            {
-                server.Broadcast(new OmniRigStatus { Connected = true, Rig = 1, FreqA = 14074000 });
-                await Task.WhenAny(frames, Task.Delay(50));
-            }
-
-            foreach (var text in await frames)
-            {
-                var json = JObject.Parse(text);
-                Assert.Equal("OmniRigStatus", (string)json["Frame"]);
-                Assert.Equal(14074000, (long)json["FreqA"]);
-            }
+            _server.Broadcast(new OmniRigStatus { Connected = true, Rig = 1, FreqA = 14074000 });
+            await Task.WhenAny(frames, Task.Delay(50));
         }
-        finally
+
+        foreach (var text in await frames)
         {
-            server.Stop();
+            var json = JObject.Parse(text);
+            Assert.Equal("OmniRigStatus", (string)json["Frame"]);
+            Assert.Equal(14074000, (long)json["FreqA"]);
         }
     }
 
     [Fact]
     public async Task Plain_http_request_gets_400()
     {
-        var server = new LocalWebSocketServer(null);
-        var port = FreePort();
-        server.Start(port);
-        try
+        var port = StartServer(null);
+        using (var http = new HttpClient())
         {
-            using (var http = new HttpClient())
-            {
-                var response = await http.GetAsync($"http://localhost:{port}/");
-                Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-            }
-        }
-        finally
-        {
-            server.Stop();
+            var response = await http.GetAsync($"http://localhost:{port}/");
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         }
     }
 
     [Fact]
     public async Task Restart_on_new_port_serves_it_and_stop_closes_clients()
     {
-        var server = new LocalWebSocketServer(null);
-        server.Start(FreePort());
+        StartServer(null);
         var port = FreePort();
-        server.Start(port);
-        try
-        {
-            var client = await ConnectAsync(port);
-            var closed = ReceiveAsync(client, new byte[8192]);
-            server.Stop();
+        _server.Start(port);
+        var client = await ConnectAsync(port);
+        var closed = ReceiveAsync(client, new byte[8192]);
+        _server.Stop();
 
-            // Stop ends the session with a close frame, or aborts it where the cancelled receive comes first.
-            var error = await Record.ExceptionAsync(async () => Assert.Equal(WebSocketMessageType.Close, (await closed).MessageType));
-            Assert.True(error == null || error is WebSocketException, error?.ToString());
-        }
-        finally
-        {
-            server.Stop();
-        }
+        // Stop ends the session with a close frame, or aborts it where the cancelled receive comes first.
+        var error = await Record.ExceptionAsync(async () => Assert.Equal(WebSocketMessageType.Close, (await closed).MessageType));
+        Assert.True(error == null || error is WebSocketException, error?.ToString());
     }
 }
