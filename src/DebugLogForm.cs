@@ -42,6 +42,10 @@ namespace EvlaVex.OmniRigBridge
             Controls.Add(_logBox);
             Controls.Add(clearButton);
 
+            // Create the handles now, so that Append keeps lines logged before the window is first shown.
+            _ = Handle;
+            _ = _logBox.Handle;
+
             FormClosing += OnFormClosing;
         }
 

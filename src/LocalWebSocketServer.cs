@@ -21,6 +21,8 @@ namespace EvlaVex.OmniRigBridge
         private HttpListener _listener;
         private CancellationTokenSource _cts;
         private readonly ConcurrentDictionary<Guid, WebSocket> _clients = new ConcurrentDictionary<Guid, WebSocket>();
+        // A WebSocket takes one send at a time; overlapping broadcasts wait their turn.
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         public bool IsRunning { get { return _listener != null && _listener.IsListening; } }
         public int Port { get; private set; }
@@ -93,6 +95,16 @@ namespace EvlaVex.OmniRigBridge
                 if (!context.Request.IsWebSocketRequest)
                 {
                     context.Response.StatusCode = 400;
+                    context.Response.Close();
+                    continue;
+                }
+
+                // Browsers send the page's Origin: only pages served from this machine may connect.
+                var origin = context.Request.Headers["Origin"];
+                Uri originUri;
+                if (origin != null && !(Uri.TryCreate(origin, UriKind.Absolute, out originUri) && originUri.IsLoopback))
+                {
+                    context.Response.StatusCode = 403;
                     context.Response.Close();
                     continue;
                 }
@@ -174,6 +186,7 @@ namespace EvlaVex.OmniRigBridge
                     continue;
                 }
 
+                await _sendLock.WaitAsync();
                 try
                 {
                     await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
@@ -182,6 +195,10 @@ namespace EvlaVex.OmniRigBridge
                 {
                     _clients.TryRemove(pair.Key, out _);
                     try { ws.Dispose(); } catch { }
+                }
+                finally
+                {
+                    _sendLock.Release();
                 }
             }
         }

@@ -37,9 +37,10 @@ public class LocalWebSocketServerTests : IDisposable
         return port;
     }
 
-    private static async Task<ClientWebSocket> ConnectAsync(int port)
+    private static async Task<ClientWebSocket> ConnectAsync(int port, string origin = null)
     {
         var client = new ClientWebSocket();
+        if (origin != null) client.Options.SetRequestHeader("Origin", origin);
         await client.ConnectAsync(new Uri($"ws://localhost:{port}/"), CancellationToken.None);
         return client;
     }
@@ -67,7 +68,10 @@ public class LocalWebSocketServerTests : IDisposable
     {
         var received = new TaskCompletionSource<JObject>();
         var port = StartServer(json => { received.TrySetResult(json); return Task.CompletedTask; });
-        var client = await ConnectAsync(port);
+
+        // A browser page from another site is refused; one served from this machine is taken.
+        await Assert.ThrowsAsync<WebSocketException>(() => ConnectAsync(port, "https://example.com"));
+        var client = await ConnectAsync(port, $"http://localhost:{port}");
         await SendAsync(client, "{not json");
         await SendAsync(client, "{\"command\":\"set_freqa\",\"value\":14074000}");
 
