@@ -231,7 +231,7 @@ namespace EvlaVex.OmniRigBridge
                 Command = cmd,
                 Success = string.Equals(result, "OK", StringComparison.OrdinalIgnoreCase),
                 Message = result,
-                DateTime = (long)DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                DateTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
             };
             _wsServer.Broadcast(ack);
             LogDebug("WS ACK -> " + cmd + " success=" + string.Equals(result, "OK", StringComparison.OrdinalIgnoreCase) + " message=" + result);
