@@ -151,8 +151,7 @@ namespace EvlaVex.OmniRigBridge
             }
             finally
             {
-                WebSocket removed;
-                _clients.TryRemove(id, out removed);
+                _clients.TryRemove(id, out _);
                 try
                 {
                     if (socket != null && socket.State == WebSocketState.Open)
